@@ -15,7 +15,7 @@ namespace GTFOCheckpointPrototype
         private static GUIStyle _slotStyle;
         private static GUIStyle _seedStyle;
         private static GUIStyle _dateTimeStyle;
-        private static GUIStyle _cowStyle;
+        private static GUIStyle _watermarkStyle;
         private static GUIStyle _footerStyle;
 
         public GuiBehaviour(IntPtr ptr) : base(ptr) { }
@@ -105,10 +105,10 @@ namespace GTFOCheckpointPrototype
             _dateTimeStyle.normal.textColor = new Color(1f, 0.55f, 0.55f, 1f);
             _dateTimeStyle.wordWrap = false;
 
-            _cowStyle = new GUIStyle(GUI.skin.label);
-            _cowStyle.fontSize = 7;
-            _cowStyle.alignment = TextAnchor.MiddleCenter;
-            _cowStyle.normal.textColor = Color.red;
+            _watermarkStyle = new GUIStyle(GUI.skin.label);
+            _watermarkStyle.fontSize = 7;
+            _watermarkStyle.alignment = TextAnchor.MiddleCenter;
+            _watermarkStyle.normal.textColor = Color.red;
 
             _footerStyle = new GUIStyle(GUI.skin.label);
             _footerStyle.fontSize = 18;
@@ -135,7 +135,7 @@ namespace GTFOCheckpointPrototype
             GUI.Label(
                 new Rect(Screen.width - 40f, Screen.height - 35f, 50f, 45f),
                 "MT",
-                _cowStyle);
+                _watermarkStyle);
 
             for (int i = 0; i < 5; i++)
             {
