@@ -667,7 +667,7 @@ namespace GTFOCheckpointPrototype
                 bw.Write("GTFOCP");
                 // Version 4 adds the save time after the level ID; both readers key on this
                 // number, so any layout change needs a new value and a branch in each.
-                bw.Write((int)4);
+                bw.Write(4);
 
                 bw.Write(levelId ?? string.Empty);
                 bw.Write(DateTime.Now.ToBinary());
