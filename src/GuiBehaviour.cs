@@ -125,7 +125,8 @@ namespace GTFOCheckpointPrototype
 
             const int panelWidth = 150;
             const int gap = 12;
-            const int totalWidth = panelWidth * 5 + gap * 4;
+            const int totalWidth = panelWidth * PlayerGuiLayerUpdatePatch.SaveSlotCount
+                + gap * (PlayerGuiLayerUpdatePatch.SaveSlotCount - 1);
             float centerX = (Screen.width - totalWidth) * 0.5f;
             float topY = Mathf.Max(150f, Screen.height * 0.48f);
 
@@ -137,7 +138,7 @@ namespace GTFOCheckpointPrototype
                 "MT",
                 _watermarkStyle);
 
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < PlayerGuiLayerUpdatePatch.SaveSlotCount; i++)
             {
                 float x = centerX + i * (panelWidth + gap);
                 Rect panelRect = new Rect(x, topY, panelWidth, 112f);

@@ -17,7 +17,7 @@ namespace GTFOCheckpointPrototype
     [HarmonyPatch(typeof(PlayerGuiLayer), nameof(PlayerGuiLayer.Update))]
     public static class PlayerGuiLayerUpdatePatch
     {
-        private const int SaveSlotCount = 5;
+        public const int SaveSlotCount = 5;
         private static SNet_CaptureBuffer? _clonedCheckpoint;
 
         private static bool _f8Armed = false;
